@@ -107,7 +107,7 @@ namespace NebulaInitialize
 						UserStruct[0] = "";
 					else
 						UserStruct[0] = tbUser.Rows[0]["REGISTER_REGION"].ToString().Trim();
-					UserStruct[1] = refUserID;
+					UserStruct[1] = tbUser.Rows[0]["REGISTER_UMID"].ToString().Trim();
 					UserStruct[2] = UserComputerName;
 					if(tbUser.Rows[0]["REGISTER_NAME"] == null)
 						UserStruct[3] = "";
@@ -123,12 +123,12 @@ namespace NebulaInitialize
 					else
 						UserStruct[6] = tbUser.Rows[0]["REGISTER_NEIGHBORS"].ToString();
 
-					ReturnUserStruct = UserStruct[0]+"|"+refUserID+"|"+UserComputerName+"|"+UserComputerIP+"|"+UserStruct[3]+"|"+refUsername+
+					ReturnUserStruct = UserStruct[0]+"|"+UserStruct[1]+"|"+UserComputerName+"|"+UserComputerIP+"|"+UserStruct[3]+"|"+refUsername+
 						"||"+(tbUser.Rows[0]["REGISTER_SIGNATURE"] ==null?"":tbUser.Rows[0]["REGISTER_SIGNATURE"].ToString().Trim())+
 						"|"+(tbUser.Rows[0]["REGISTER_INFO"] ==null?"":tbUser.Rows[0]["REGISTER_INFO"].ToString().Trim())+
 						"|"+(tbUser.Rows[0]["REGISTER_REMARK"] ==null?"":tbUser.Rows[0]["REGISTER_REMARK"].ToString())+
 						"|"+UserStruct[5]+"|"+UserStruct[6]+
-						"|"+(tbUser.Rows[0]["REGISTER_ICON"] ==null?"1":tbUser.Rows[0]["REGISTER_ICON"].ToString().Trim());
+						"|"+(tbUser.Rows[0]["REGISTER_ICON"] ==DBNull.Value?"1":tbUser.Rows[0]["REGISTER_ICON"].ToString().Trim());
 
 
 					NewRegisterGetUp(UserStruct,null);
@@ -172,6 +172,7 @@ namespace NebulaInitialize
 					SQLStringUserNew = "DELETE FROM GlobalUsers WHERE REGISTER_UMID=? AND REGISTER_USERNAME=? AND REGISTER_PASSWORD=?";
 					commUserNew = new OleDbCommand();
 					commUserNew.Connection = connUser;
+					commUserNew.Transaction = connUser.BeginTransaction();
 					commUserNew.CommandText = SQLStringUserNew;
 					AddParameter(commUserNew,UserBodys[1]);
 					AddParameter(commUserNew,UserBodys[5]);
@@ -197,14 +198,23 @@ namespace NebulaInitialize
 							AddParameter(commUserNew,UserBodys[11]);
 							AddParameter(commUserNew,UserBodys[12]);
 							commUserNew.ExecuteNonQuery();
+							commUserNew.Transaction.Commit();
 					}
 					catch
 					{
+						commUserNew.Transaction.Rollback();
 						return 2;
 					}
 				}
 				catch
 				{
+					try
+					{
+						commUserNew.Transaction.Rollback();
+					}
+					catch
+					{
+					}
 					return 3;
 				}
 
@@ -430,6 +440,9 @@ namespace NebulaInitialize
 				return 2;
 			}
 
+			if(istream!=null)
+				istream.Close();
+
 			try
 			{
 				System.IO.File.Delete(SourceFile);
@@ -439,8 +452,6 @@ namespace NebulaInitialize
 			}
 
 			UserBinary = ms.ToArray();
-			if(istream!=null)
-				istream.Close();
 
 			if(ms!=null)
 				ms.Close();
@@ -461,16 +472,19 @@ namespace NebulaInitialize
 				System.IO.Directory.CreateDirectory(Directory);
 
 
+			System.IO.FileStream fs=null;
 			try
 			{
 				System.IO.MemoryStream ms=new System.IO.MemoryStream(UserBinary);
-				System.IO.FileStream fs=new System.IO.FileStream(Directory+"\\"+UserFileName, System.IO.FileMode.Create);
+				fs=new System.IO.FileStream(Directory+"\\"+UserFileName, System.IO.FileMode.Create);
 				ms.WriteTo(fs);
 				ms.Close();
 				fs.Close();
 			}
 			catch
 			{
+				if(fs!=null)
+					fs.Close();
 				return 2;
 			}
 

@@ -36,12 +36,38 @@ namespace System.Data.OleDb
 			if(Created)
 				new SqliteCommand(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,Path.GetFileNameWithoutExtension(DataSource)+".sql")),Connection).ExecuteNonQuery();
 		}
+
+		public OleDbTransaction BeginTransaction()
+		{
+			return new OleDbTransaction(Connection.BeginTransaction());
+		}
+	}
+
+	public class OleDbTransaction
+	{
+		internal SqliteTransaction Transaction;
+
+		internal OleDbTransaction(SqliteTransaction Transaction)
+		{
+			this.Transaction = Transaction;
+		}
+
+		public void Commit()
+		{
+			Transaction.Commit();
+		}
+
+		public void Rollback()
+		{
+			Transaction.Rollback();
+		}
 	}
 
 	public class OleDbCommand
 	{
 		internal SqliteCommand Command = new SqliteCommand();
 		public OleDbParameterCollection Parameters;
+		OleDbTransaction CommandTransaction;
 
 		public OleDbCommand()
 		{
@@ -59,6 +85,19 @@ namespace System.Data.OleDb
 			set
 			{
 				Command.Connection = value.Connection;
+			}
+		}
+
+		public OleDbTransaction Transaction
+		{
+			get
+			{
+				return CommandTransaction;
+			}
+			set
+			{
+				CommandTransaction = value;
+				Command.Transaction = value.Transaction;
 			}
 		}
 

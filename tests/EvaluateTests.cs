@@ -80,8 +80,8 @@ namespace NebulaInitialize.Tests
 			{
 				Console.SetOut(Standard);
 			}
-			Assert.Equal("Nebula||pc2|127.0.0.2|Ann|userST1||sig|info|remark|friends||3",UserStruct);
-			Assert.Equal("Nebula|ST1|pc|Ann|userST1|friends|"+Environment.NewLine+"Nebula||pc2|Ann|userST1|friends|"+Environment.NewLine,Output.ToString());
+			Assert.Equal("Nebula|ST1|pc2|127.0.0.2|Ann|userST1||sig|info|remark|friends||3",UserStruct);
+			Assert.Equal("Nebula|ST1|pc|Ann|userST1|friends|"+Environment.NewLine+"Nebula|ST1|pc2|Ann|userST1|friends|"+Environment.NewLine,Output.ToString());
 		}
 
 		[Fact]
@@ -94,7 +94,7 @@ namespace NebulaInitialize.Tests
 		}
 
 		[Fact]
-		public void RegisterRefusesAnotherCountOfFieldsAndReplacesTheSameUser()
+		public void RegisterRefusesAnotherCountOfFieldsAndReplacesTheSameUserOnlyWhenTheNewRecordIsStored()
 		{
 			Assert.Equal(4,Client.RegisterNew(Body("RG2","Ann","pw","")+"|extra"));
 			Assert.Empty(Query("SELECT REGISTER_NAME FROM GlobalUsers WHERE REGISTER_UMID='RG2'").Rows);
@@ -102,6 +102,10 @@ namespace NebulaInitialize.Tests
 			Assert.Equal(0,Client.RegisterNew(Body("RG2","Ann","pw","")));
 			Assert.Equal(0,Client.RegisterNew(Body("RG2","Bob","pw","")));
 			Assert.Equal(0,Client.RegisterNew(Body("RG2","Cid","other","")));
+
+			// As Jet refuses a text longer than its field.
+			Write("CREATE TRIGGER FieldSize BEFORE INSERT ON GlobalUsers WHEN length(NEW.REGISTER_NAME)>255 BEGIN SELECT RAISE(ABORT,'field too small'); END");
+			Assert.Equal(2,Client.RegisterNew(Body("RG2",new string('x',256),"pw","")));
 
 			DataTable Table = Query("SELECT REGISTER_NAME FROM GlobalUsers WHERE REGISTER_UMID='RG2' ORDER BY REGISTER_NAME");
 			Assert.Equal(2,Table.Rows.Count);
