@@ -513,7 +513,7 @@ namespace NebulaInitialize
 			ArrayList nArray			= new ArrayList();
 
 			string[] CheckNeighborLists = CheckNeighborString.Split(new Char[]{';',';'});
-			bool SortedNull				= false;
+			bool Inserted				= false;
 
 			if(CheckNeighborLists.Length == 0 || ( CheckNeighborLists.Length == 1 && CheckNeighborLists[0].Trim() == ""))
 				return "";
@@ -529,15 +529,15 @@ namespace NebulaInitialize
 					nArray.Add(CheckNeighborLists[i]);
 				else
 				{
-					SortedNull			= false;
+					Inserted			= false;
 					for(int k=0; k < nArray.Count; k++)
 						if(string.Compare(CheckNeighborLists[i],nArray[k].ToString()) < 0)
 						{
 							nArray.Insert(k,CheckNeighborLists[i]);
-							SortedNull = true;
+							Inserted = true;
 							break;
 						}
-					if(! SortedNull)
+					if(! Inserted)
 						nArray.Add(CheckNeighborLists[i]);
 				}
 			}
